@@ -12,14 +12,25 @@ pkcs12() { # nome: junta nome.pem e nome.key em nome.pfx, num formato que o Mono
   openssl pkcs12 -export -in "$1.pem" -inkey "$1.key" -out "$1.pfx" -passout pass:1234 \
     -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 }
+chave() { # nome: uma chave RSA cujos números privados têm todos o tamanho cheio; a de um
+  # certificado do repositório com um deles mais curto (um byte 00 à frente) o Mono perde
+  while :; do
+    openssl genrsa -traditional -out "$1.key" 2048 2>/dev/null
+    [ "$(openssl asn1parse -in "$1.key" | awk '/INTEGER/ { sub(/.*:/, ""); printf "%d ", length }')" \
+      = "2 512 6 512 256 256 256 256 256 " ] && break
+  done
+}
 assina() { # nome subject extensões
-  openssl req -new -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "$2" 2>/dev/null
+  chave "$1"
+  openssl req -new -key "$1.key" -out "$1.csr" -subj "$2" 2>/dev/null
   openssl x509 -req -in "$1.csr" -CA ca.pem -CAkey ca.key -CAcreateserial -days 3650 \
     -out "$1.pem" -extfile <(printf '%s\n' "$3") 2>/dev/null
   pkcs12 "$1"
 }
+# Um nome novo a cada vez: cert-sync troca a CA confiada de antes, e com o mesmo nome (o mesmo
+# hash de arquivo) apagaria também a nova.
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 3650 \
-  -subj "/CN=EscrituradorDll CA de Teste" 2>/dev/null
+  -subj "/CN=EscrituradorDll CA de Teste $(openssl rand -hex 4)" 2>/dev/null
 assina servidor "/CN=localhost" "subjectAltName=DNS:localhost"
 assina cliente "/CN=Cliente de Teste" "extendedKeyUsage=clientAuth"
 
