@@ -61,9 +61,7 @@ namespace EscrituradorDll
         [ComVisible(true)]
         public string SolicitarCertificadoXml(string certificado, string senha, string url, string xml)
         {
-            var dadosEntrada = new DadosEscrituradorDTo();
-
-            dadosEntrada = new DadosEscrituradorDTo
+            var dadosEntrada = new DadosEscrituradorDTo
             {
                 Certificado = certificado,
                 Senha = senha,
