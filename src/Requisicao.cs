@@ -24,26 +24,26 @@ namespace EscrituradorDll
         /// <summary>
         /// Inicia o processo de requisição
         /// </summary>
-        /// <param name="_dadosRequicicao">Dados de entrada para a requisição</param>
+        /// <param name="_dadosRequisicao">Dados de entrada para a requisição</param>
         /// <returns></returns>
         /// <exception cref="Exception"></exception>
-        public string Iniciar(DadosEscrituradorDTo _dadosRequicicao)
+        public string Iniciar(DadosEscrituradorDTo _dadosRequisicao)
         {
             //Truque para função Stateless
             _certificado = null;
             //Identifica se as informações vieram com certificado, caminho de certificado ou serial
             //Serial deve ser de certificado instalado na máquina
-            if (string.IsNullOrEmpty(_dadosRequicicao.Serial) && string.IsNullOrEmpty(_dadosRequicicao.CaminhoCertificado))
-                _certificado = GeraCertificado(_dadosRequicicao.Certificado, _dadosRequicicao.Senha);
-            else if (!string.IsNullOrEmpty(_dadosRequicicao.Serial))
-                _certificado = GeraCertificadoMaquina(_dadosRequicicao.Serial);
-            else if (!string.IsNullOrEmpty(_dadosRequicicao.CaminhoCertificado))
-                _certificado = ObterCertificadoViaCaminho(_dadosRequicicao.CaminhoCertificado, _dadosRequicicao.Senha);
+            if (string.IsNullOrEmpty(_dadosRequisicao.Serial) && string.IsNullOrEmpty(_dadosRequisicao.CaminhoCertificado))
+                _certificado = GeraCertificado(_dadosRequisicao.Certificado, _dadosRequisicao.Senha);
+            else if (!string.IsNullOrEmpty(_dadosRequisicao.Serial))
+                _certificado = GeraCertificadoMaquina(_dadosRequisicao.Serial);
+            else if (!string.IsNullOrEmpty(_dadosRequisicao.CaminhoCertificado))
+                _certificado = ObterCertificadoViaCaminho(_dadosRequisicao.CaminhoCertificado, _dadosRequisicao.Senha);
 
             // Order of precedence: a serial wins over a path, and a path wins over Base64. Base64
             // is used only when both the serial and the path are empty. Errors while loading a
             // certificate come from here without the "Erro: " prefix that MontaRequisicao adds.
-            var retorno = MontaRequisicao(_dadosRequicicao);
+            var retorno = MontaRequisicao(_dadosRequisicao);
             //Truque para função Stateless
             _certificado = null;
 
@@ -104,21 +104,21 @@ namespace EscrituradorDll
         /// <summary>
         /// Realiza a requisição
         /// </summary>
-        /// <param name="_dadosRequicicao">Dados da requisição</param>
+        /// <param name="_dadosRequisicao">Dados da requisição</param>
         /// <returns></returns>
         /// <exception cref="Exception"></exception>
-        private string MontaRequisicao(DadosEscrituradorDTo _dadosRequicicao)
+        private string MontaRequisicao(DadosEscrituradorDTo _dadosRequisicao)
         {
             try
             {
-                var req = (HttpWebRequest)WebRequest.Create(_dadosRequicicao.Url);
+                var req = (HttpWebRequest)WebRequest.Create(_dadosRequisicao.Url);
 
                 //Adiciona o certificado na requisição
                 req.ClientCertificates.Add(_certificado);
 
                 // Only null means GET. An empty string is still sent as a POST with a zero-length
                 // body.
-                if (_dadosRequicicao.Xml == null)
+                if (_dadosRequisicao.Xml == null)
                 {
                     req.Method = "GET";
                     req.Accept = "*/*";
@@ -126,11 +126,11 @@ namespace EscrituradorDll
                 }
                 req.Method = "POST";
                 //Caso tenha Action, é uma requisição SOAP
-                if (_dadosRequicicao.Action != null)
+                if (_dadosRequisicao.Action != null)
                 {
                     // Sending a SOAPAction header together with text/xml follows the SOAP 1.1
                     // form.
-                    req.Headers.Add("SOAPAction", _dadosRequicicao.Action);
+                    req.Headers.Add("SOAPAction", _dadosRequisicao.Action);
                     req.ContentType = "text/xml;charset=UTF-8";
                     req.Accept = "text/xml";
                 }
@@ -143,7 +143,7 @@ namespace EscrituradorDll
                 using (var stream = req.GetRequestStream())
                 {
                     //Converte a string em bytes para passar na requisição
-                    var msg = Encoding.UTF8.GetBytes(_dadosRequicicao.Xml);
+                    var msg = Encoding.UTF8.GetBytes(_dadosRequisicao.Xml);
 
                     stream.Write(msg, 0, msg.Length);
                     stream.Flush();
